@@ -64,6 +64,7 @@ public sealed class Plugin : BasePlugin
         harmony.PatchAll(typeof(Patches.ScopeCrosshairPreparePatch));
         harmony.PatchAll(typeof(Patches.ScopeCrosshairKeepPatch));
         harmony.PatchAll(typeof(Patches.ScopeCrosshairLayerPatch));
+        harmony.PatchAll(typeof(Patches.WeaponPopupPatch));
 
         // Weapon entries are written only once GTFO-API reports that the game's assets have
         // loaded.
