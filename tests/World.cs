@@ -30,6 +30,7 @@ namespace SelectableScopes.Tests
             Host.LoadPlugin<Plugin>(Folder);
             Host.StartGame();
             Host.Equip(Host.OtherAgent, InventorySlot.GearStandard, "PistolSemi");
+            Host.Equip(Host.LocalAgent, InventorySlot.GearStandard, "SMGAuto");
             Host.OpenLobby();
             Reset();
         }
@@ -55,6 +56,7 @@ namespace SelectableScopes.Tests
             Host.Equip(Host.LocalAgent, InventorySlot.GearStandard, "SMGAuto");
             Host.Equip(Host.LocalAgent, InventorySlot.GearSpecial, "RevolverHEL");
             Host.LocalAgent.Inventory.Wield(InventorySlot.GearStandard);
+            Host.Page.UpdatePageData();
             Host.LocalAgent.FPItemHolder.m_currentState = FPItemStateName.Idle;
             Host.RunFrames(3);
         }
