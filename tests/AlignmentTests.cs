@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using GameHost;
 using Gear;
 using Player;
@@ -113,6 +115,17 @@ namespace SelectableScopes.Tests
             GearPartHolder model = GearIconRendering.Current.m_currentJob.loadedGearGO.GetComponent<GearPartHolder>();
             Assert.Equal(0.06f, model.SightPart.transform.localPosition.y, 4);
             Assert.Equal(0.1f, model.SightPart.transform.localPosition.z, 4);
+        }
+
+        [Fact]
+        public void ADestroyedModel_IsForgotten()
+        {
+            GearPartHolder holder = World.Holder(InventorySlot.GearStandard);
+            var held = (IDictionary)typeof(ScopeAlignment).GetField("HeldAligns", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(held.Contains(holder.Pointer));
+            Object.Destroy(holder.gameObject);
+            Host.RunFrames(1);
+            Assert.False(held.Contains(holder.Pointer));
         }
     }
 }
