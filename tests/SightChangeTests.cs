@@ -82,5 +82,20 @@ namespace SelectableScopes.Tests
             Host.Equip(Host.OtherAgent, InventorySlot.GearStandard, "SMGAuto");
             Assert.Equal(2u, Host.OtherAgent.Backpack.GetItem(InventorySlot.GearStandard).GearIDRange.GetCompID(eGearComponent.SightDataBlockID));
         }
+
+        [Fact]
+        public void TheWeaponPopupAndAPick_RequestIconsWithTheChosenSight()
+        {
+            ScopeChoices.Set(InventorySlot.GearStandard, "Sight_Reflex#15");
+            int before = Renders();
+            Host.LocalBar.ShowWeaponSelectionPopup(InventorySlot.GearStandard);
+            Assert.Equal(before + 1, Renders());
+            CellMenu.CM_InventorySlotItem picker = Host.LocalBar.m_inventorySlotItems.First(i => i.m_isWeaponPicker && i.m_gearID.PublicGearName == "Courier PDW");
+            picker.PickWeapon(Host.LocalPlayer);
+            Assert.Equal(before + 2, Renders());
+            Assert.Equal(15u, PlayerBackpackManager.GetLocalItem(InventorySlot.GearStandard).GearIDRange.GetCompID(eGearComponent.SightDataBlockID));
+        }
+
+        private static int Renders() => World.Log.Split("Rendering the equipped weapon icon for the current sight.").Length;
     }
 }

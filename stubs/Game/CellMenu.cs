@@ -458,6 +458,7 @@ namespace CellMenu
                     continue;
                 }
                 CM_InventorySlotItem picker = NewSlotItem(m_popupItemHolder, slot);
+                picker.m_isWeaponPicker = true;
                 picker.LoadData(range, true, true);
             }
             m_popupVisible = true;
