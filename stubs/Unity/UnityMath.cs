@@ -24,8 +24,6 @@ namespace UnityEngine
 
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
 
-        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
         public override string ToString() => "(" + x.ToString("0.###") + ", " + y.ToString("0.###") + ")";
@@ -82,7 +80,7 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        // Degrees about x, then y, then z in the parent's frame (Unity applies z, x, y).
+        // Degrees about each axis, applied as Unity does: z first, then x, then y.
         public static Quaternion Euler(float x, float y, float z)
         {
             return Axis(0f, 1f, 0f, y) * Axis(1f, 0f, 0f, x) * Axis(0f, 0f, 1f, z);
@@ -130,8 +128,6 @@ namespace UnityEngine
         public Vector3 center { get; set; }
 
         public Vector3 size { get; set; }
-
-        public Vector3 min => center - size * 0.5f;
 
         public Vector3 max => center + size * 0.5f;
     }
