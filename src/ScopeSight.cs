@@ -14,9 +14,9 @@ namespace SelectableScopes
     /// </summary>
     internal static class ScopeSight
     {
-        private const eGearComponent SightComponent = (eGearComponent)21;
+        private const eGearComponent SightComponent = eGearComponent.SightDataBlockID;
         private const eGearComponent ReceiverComponent = (eGearComponent)16;
-        private const eGearComponent CheckComponent = (eGearComponent)2;
+        private const eGearComponent CategoryComponent = eGearComponent.CategoryDataBlockID;
         /// <summary>
         /// Number of maintenance frames in a row the magazine must read the target before its
         /// snapshot is dropped.
@@ -1113,11 +1113,11 @@ namespace SelectableScopes
         {
             try
             {
-                // The packet route is used only when the check component matches; otherwise the
+                // The packet route is used only when the category component matches; otherwise the
                 // JSON route is tried. Null from both means no change.
                 GearIDRange clone = new GearIDRange(source.GetPacketStruct());
-                if (clone != null && clone.GetCompID(CheckComponent) ==
-                    source.GetCompID(CheckComponent))
+                if (clone != null && clone.GetCompID(CategoryComponent) ==
+                    source.GetCompID(CategoryComponent))
                 {
                     return clone;
                 }
