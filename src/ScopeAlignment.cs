@@ -565,14 +565,14 @@ internal static partial class ScopeAlignment
 
     private static Transform Pick(ReloadWatch watch, Transform sight, Transform muzzle)
     {
-        Transform featuredMove = null;
-        float featuredScore = 0f;
+        Transform muzzleMover = null;
+        float muzzleMoverScore = 0f;
         bool barrelNameMoved = false;
-        Transform deepestBarrel = null;
-        float deepestScore = 0f;
-        int deepestDepth = int.MaxValue;
-        Transform genericRotation = null;
-        float genericRotationScore = 0f;
+        Transform bestBarrel = null;
+        float bestBarrelScore = 0f;
+        int bestBarrelDepth = int.MaxValue;
+        Transform genericMover = null;
+        float genericMoverScore = 0f;
         Transform root = watch.Nodes.Count > 0 ? watch.Nodes[0] : null;
         bool muzzleOnPart = muzzle != null && root != null && (muzzle == root || muzzle.IsChildOf(root));
         for (int i = 0; i < watch.Nodes.Count; i++)
@@ -593,9 +593,9 @@ internal static partial class ScopeAlignment
                     int depth = DepthUnder(node, root);
                     // Among barrel-named movers the higher score wins. Scores within 0.01 count as
                     // equal, and then the shallower node wins.
-                    if (score > deepestScore + 0.01f || (Mathf.Abs(score - deepestScore) <= 0.01f && depth < deepestDepth))
+                    if (score > bestBarrelScore + 0.01f || (Mathf.Abs(score - bestBarrelScore) <= 0.01f && depth < bestBarrelDepth))
                     {
-                        deepestBarrel = node; deepestScore = score; deepestDepth = depth;
+                        bestBarrel = node; bestBarrelScore = score; bestBarrelDepth = depth;
                     }
                 }
             }
@@ -603,21 +603,21 @@ internal static partial class ScopeAlignment
             {
                 if (muzzleOnPart && (node == muzzle || muzzle.IsChildOf(node)))
                 {
-                    if (score > featuredScore) { featuredMove = node; featuredScore = score; }
+                    if (score > muzzleMoverScore) { muzzleMover = node; muzzleMoverScore = score; }
                 }
-                else if (score > genericRotationScore) { genericRotation = node; genericRotationScore = score; }
+                else if (score > genericMoverScore) { genericMover = node; genericMoverScore = score; }
             }
         }
-        if (deepestBarrel != null) return deepestBarrel;
+        if (bestBarrel != null) return bestBarrel;
         // A barrel-named node that moved, but not past the threshold, blocks the generic fallback.
         // Nothing is picked this call and the watch keeps running.
         if (barrelNameMoved) return null;
-        Transform featured = genericRotation;
-        float featuredRank = genericRotationScore;
+        Transform picked = genericMover;
+        float pickedScore = genericMoverScore;
         // The muzzle-chain mover replaces the generic one only with a strictly higher score, so
         // ties go to the generic mover.
-        if (featuredMove != null && featuredScore > featuredRank) { featured = featuredMove; featuredRank = featuredScore; }
-        return featured;
+        if (muzzleMover != null && muzzleMoverScore > pickedScore) { picked = muzzleMover; pickedScore = muzzleMoverScore; }
+        return picked;
     }
 
     private static Transform Walk(Transform root, string path)

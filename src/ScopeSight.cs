@@ -328,10 +328,10 @@ namespace SelectableScopes
             }
 
             PlayerBackpack backpack = PlayerBackpackManager.LocalBackpack;
-            ItemEquippable scope = item.Instance != null
+            ItemEquippable weapon = item.Instance != null
                 ? item.Instance.TryCast<ItemEquippable>() : null;
 
-            GameObject stale = scope != null ? scope.gameObject : null;
+            GameObject stale = weapon != null ? weapon.gameObject : null;
             // Equipping covers only the synchronous part. The async equip can finish after the
             // flag is cleared.
             Equipping = true;
@@ -581,12 +581,12 @@ namespace SelectableScopes
             }
 
             // Left at 0 when it cannot be read, which turns off the receiver check in Enforce.
-            uint ident = 0;
+            uint receiver = 0;
             try
             {
                 if (item.GearIDRange != null)
                 {
-                    ident = item.GearIDRange.GetCompID(ReceiverComponent);
+                    receiver = item.GearIDRange.GetCompID(ReceiverComponent);
                 }
             }
             catch (Exception x)
@@ -622,7 +622,7 @@ namespace SelectableScopes
             {
                 Clip = Math.Max(0, clip),
                 Max = Math.Max(0, max),
-                Receiver = ident,
+                Receiver = receiver,
                 PackFloor = Mathf.Floor(original + 0.0001f),
                 PackOriginal = original,
                 HasPack = has,
