@@ -217,19 +217,16 @@ internal static partial class ScopeAlignment
             carrierId = held.CarrierId;
             haveCarrier = held.HasCarrier;
         }
+        // The current SightPart id, when there is one, replaces the remembered id.
+        Transform authored = holder.SightPart != null ? holder.SightPart.transform : null;
+        if (authored != null)
         {
-            // The current SightPart id, when there is one, replaces the remembered id.
-            Transform authored = holder.SightPart != null ? holder.SightPart.transform : null;
-            if (authored != null)
-            {
-                sightId = authored.GetInstanceID();
-                haveSight = true;
-            }
+            sightId = authored.GetInstanceID();
+            haveSight = true;
         }
         if (!haveSight) return;
         Places.Remove(sightId);
-        Transform carrier = null;
-        if (FrontCarriers.TryGetValue(sightId, out carrier)) FrontCarriers.Remove(sightId);
+        if (FrontCarriers.TryGetValue(sightId, out Transform carrier)) FrontCarriers.Remove(sightId);
         if (carrier != null)
         {
             Places.Remove(carrier.GetInstanceID());

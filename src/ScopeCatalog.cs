@@ -605,10 +605,9 @@ internal static class ScopeCatalog
     /// <summary>Weapons that carry a sight, and firearms that do not.</summary>
     private static bool ShouldConfigure(string gearJson)
     {
-        long value;
         // A weapon without a recorded sight still takes one. Existing weapons are untouched until the
         // player chooses a different sight, while a new custom firearm has a normal place to start.
-        if (GearJsonEditor.TryGetComponentValue(gearJson, (int)Gear.eGearComponent.SightDataBlockID, out value))
+        if (GearJsonEditor.TryGetComponentValue(gearJson, (int)Gear.eGearComponent.SightDataBlockID, out _))
         {
             return true;
         }
@@ -812,7 +811,7 @@ internal static class ScopeCatalog
 
         if (properties != null && properties.GearFovZoom > 0)
         {
-            builder.Append("Sight model framing: FOV ").Append((properties.GearFovZoom).ToString(CultureInfo.InvariantCulture)).Append('\n');
+            builder.Append("Sight model framing: FOV ").Append(properties.GearFovZoom.ToString(CultureInfo.InvariantCulture)).Append('\n');
         }
 
         string datablockName = block != null && !string.IsNullOrWhiteSpace(block.name) ? block.name : sightName;

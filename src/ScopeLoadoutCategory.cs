@@ -557,10 +557,8 @@ namespace SelectableScopes
             int key, string title)
         {
             // Each header redraws its own slot from the top, with no scroll offset.
-            Player.InventorySlot capturedSlot = slot;
-            int capturedKey = key;
             window.AddHeader(title, key, DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>(
-                new Action<int>(_ => Draw(capturedSlot, capturedKey, null))));
+                new Action<int>(_ => Draw(slot, key, null))));
         }
 
         private static void Draw(Player.InventorySlot slot, int key, float? scroll)
@@ -845,21 +843,17 @@ namespace SelectableScopes
             // Control rows use the 48-unit minimum height.
             FitCardHitbox(card);
 
-            int capturedKind = kind;
-            int capturedDirection = direction;
-            Player.InventorySlot capturedSlot = slot;
-            int capturedKey = key;
             card.SetOnBtnPressCallback(DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>(
-                new Action<int>(_ => NudgeRow(capturedSlot, capturedKey, capturedKind, capturedDirection))));
+                new Action<int>(_ => NudgeRow(slot, key, kind, direction))));
             // Hovering keeps the info panel on the chosen sight.
             card.OnBtnHoverChanged = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int, bool>>(
                 new Action<int, bool>((_, over) =>
                 {
-                    if (OpenBar == null || OpenSlot != capturedSlot)
+                    if (OpenBar == null || OpenSlot != slot)
                     {
                         return;
                     }
-                    ShowInfo(ScopeChoices.Display(capturedSlot));
+                    ShowInfo(ScopeChoices.Display(slot));
                 }));
             card.m_inIntro = false;
             card.SetButtonEnabled(true);
@@ -900,19 +894,16 @@ namespace SelectableScopes
                 false, save ? SaveColor : ResetColor);
             FitCardHitbox(card);
 
-            bool capturedSave = save;
-            Player.InventorySlot capturedSlot = slot;
-            int capturedKey = key;
             card.SetOnBtnPressCallback(DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>(
-                new Action<int>(_ => CommitRow(capturedSlot, capturedKey, capturedSave))));
+                new Action<int>(_ => CommitRow(slot, key, save))));
             card.OnBtnHoverChanged = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int, bool>>(
                 new Action<int, bool>((_, over) =>
                 {
-                    if (OpenBar == null || OpenSlot != capturedSlot)
+                    if (OpenBar == null || OpenSlot != slot)
                     {
                         return;
                     }
-                    ShowInfo(ScopeChoices.Display(capturedSlot));
+                    ShowInfo(ScopeChoices.Display(slot));
                 }));
             card.m_inIntro = false;
             card.SetButtonEnabled(true);
@@ -1033,21 +1024,18 @@ namespace SelectableScopes
             // 72 units leave room for the title line plus the detail line.
             FitCardHitbox(card, 72f);
 
-            string capturedName = sightName;
-            Player.InventorySlot capturedSlot = slot;
-            int capturedKey = key;
             card.SetOnBtnPressCallback(DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int>>(
-                new Action<int>(_ => Choose(capturedSlot, capturedKey, capturedName))));
+                new Action<int>(_ => Choose(slot, key, sightName))));
             card.OnBtnHoverChanged = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<int, bool>>(
                 new Action<int, bool>((_, over) =>
                 {
                     // Ignore events from a superseded popup or the preview.
-                    if (OpenBar == null || OpenSlot != capturedSlot)
+                    if (OpenBar == null || OpenSlot != slot)
                     {
                         return;
                     }
                     // Hovering shows that sight; leaving returns to the equipped one.
-                    ShowInfo(over ? capturedName : ScopeChoices.Display(capturedSlot));
+                    ShowInfo(over ? sightName : ScopeChoices.Display(slot));
                 }));
             card.m_inIntro = false;
             card.SetButtonEnabled(true);

@@ -839,8 +839,7 @@ namespace SelectableScopes
         /// </summary>
         private static GearIDRange SightForIcon(InventorySlot slot, GearIDRange source)
         {
-            uint sight;
-            return !ScopeChoices.TryGetSightId(slot, out sight)
+            return !ScopeChoices.TryGetSightId(slot, out _)
                 ? null
                 : WithSight(slot, source);
         }
